@@ -286,7 +286,7 @@ public partial class MainForm : Form
             {
                 int idx = _pendingSelectIndex;
                 _pendingSelectIndex = -1;
-                HighlightThumb(idx, performLayout: true);
+                HighlightThumb(idx, scroll: true);
             }
 
             // リネームペンディング
@@ -298,7 +298,7 @@ public partial class MainForm : Form
                 if (targetIdx >= 0 && _thumbMap.ContainsKey(targetIdx))
                 {
                     _pendingRenamePath = null;
-                    SelectThumb(targetIdx, keepMulti: false, setAnchor: false, performLayout: true);
+                    SelectThumb(targetIdx, ctrl: false, shift: false, scrollIntoView: true);
                     StartRename(targetIdx);
                 }
             }
@@ -483,7 +483,9 @@ internal static class Program
     static void Main()
     {
         // Must be set before any window is created.
+#if NET
         System.Windows.Forms.Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         System.Windows.Forms.Application.Run(new MainForm());

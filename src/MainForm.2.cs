@@ -162,7 +162,7 @@ public partial class MainForm : Form
         if (_selectedIndex < 0)
         {
             // 未選択なら基準位置を選択するだけ
-            SelectThumb(Math.Max(0, Math.Min(_items.Count - 1, cur)), ctrl: false, shift: false, triggerLoad: true);
+            SelectThumb(Math.Max(0, Math.Min(_items.Count - 1, cur)), ctrl: false, shift: false, scrollIntoView: true);
             return;
         }
 
@@ -181,7 +181,7 @@ public partial class MainForm : Form
         // Moves past either end stop at the first or last item, so Left on index 0 stays at 0
         // rather than wrapping.
         newIdx = Math.Max(0, Math.Min(_items.Count - 1, newIdx));
-        SelectThumb(newIdx, ctrl: false, shift: extend, triggerLoad: true);
+        SelectThumb(newIdx, ctrl: false, shift: extend, scrollIntoView: true);
     }
 
     // 終了時の保存

@@ -6,7 +6,7 @@ namespace LorraVex;
 public partial class MainForm : Form
 {
     // ─── 対応画像拡張子 ─────────────────────────────────────────────────────
-    private static readonly string[] ImageExts = [
+    internal static readonly string[] ImageExts = [
         ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tiff", ".tif", ".webp",
     ];
 

@@ -245,6 +245,12 @@ public partial class MainForm : Form
         }
 
         _selectedIndex = index;
+        // 読み込み済みの先を選んだら、そこまで読み込んでからスクロールする
+        if(scrollIntoView && index >= Thread.VolatileRead(ref _loadedUpto))
+        {
+            Interlocked.Exchange(ref _loadedUpto, Math.Min(_items.Count, (index / ThumbColumns() + 1) * ThumbColumns()));
+            _ensureVisibleIndex = index;
+        }
         HighlightThumb(-1, scrollIntoView);
         UpdateStatusBar();
     }

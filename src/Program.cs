@@ -13,6 +13,8 @@ public class ExternalProgram
 {
     public string Name { get; set; } = "";
     public string Path { get; set; } = "";
+    public string Executable => Path;
+    public string Arguments { get; set; } = "%F";
 }
 
 /// <summary>表示モードごとの左ペイン幅など保存対象。</summary>

@@ -1,0 +1,6 @@
+namespace LorraVex.App;
+
+public class ShortcutHelpForm : Form
+{
+    public ShortcutHelpForm() => throw new NotImplementedException();
+}

@@ -1,0 +1,6 @@
+namespace LorraVex.Viewer;
+
+public class ViewerForm : Form
+{
+    public ViewerForm(List<string> paths, int index) => throw new NotImplementedException();
+}

@@ -1,0 +1,82 @@
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Reflection;
+using LorraVex;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LorraVex.Tests;
+
+/// <summary>Drives MainForm as Program.Main creates it: a settings file, a shown window, a message pump.</summary>
+public abstract class UiTest : IDisposable
+{
+    protected readonly string Dir = Path.Combine(Path.GetTempPath(), "lvx-" + Guid.NewGuid().ToString("N"));
+    private MainForm? _form;
+
+    protected UiTest() => Directory.CreateDirectory(Dir);
+
+    /// <summary>Writes the settings file beside the exe (start folder, a cache of this test's own) plus extra XML.</summary>
+    protected void Settings(string folder, string extra = "") =>
+        File.WriteAllText(AppSettings.SettingsPath,
+            $"<Settings><LastFolder>{folder}</LastFolder><SortMode>NameAsc</SortMode><StartupMode>LastFolder</StartupMode>" +
+            $"<CacheDirUseDefault>false</CacheDirUseDefault><CacheDirCustom>{Dir}/.cache</CacheDirCustom>{extra}</Settings>");
+
+    protected MainForm Open(string folder, string extra = "")
+    {
+        Settings(folder, extra);
+        _form = new MainForm();
+        _form.Show();
+        Pump(() => Loaded(_form));
+        return _form;
+    }
+
+    protected static bool Loaded(MainForm f) => Get<object>(f, "_uiTimer") == null;
+
+    protected static void Pump(Func<bool> until, int ms = 15000)
+    {
+        var sw = Stopwatch.StartNew();
+        do { Application.DoEvents(); Thread.Sleep(5); } while (!until() && sw.ElapsedMilliseconds < ms);
+        Assert.True(until(), "timed out");
+    }
+
+    protected static object? Call(object o, string name, params object?[] args) =>
+        o.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+            .First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
+
+    protected static T Get<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    protected static List<string> Names(MainForm f) => Get<List<Index.FolderItem>>(f, "_items").Select(i => i.Name).ToList();
+
+    protected static string Status(MainForm f) => Get<ToolStripStatusLabel>(f, "_lblStatus").Text;
+
+    protected string MakeImage(string name, int w = 40, int h = 30, Color? color = null)
+    {
+        string path = Path.Combine(Dir, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var bmp = new Bitmap(w, h);
+        using (var g = Graphics.FromImage(bmp)) g.Clear(color ?? Color.Red);
+        bmp.Save(path, ImageFormat.Png);
+        return path;
+    }
+
+    /// <summary>Closes the next modal MessageBox (or dialog) with the given result while the test waits in it.</summary>
+    protected static void AnswerDialog(DialogResult result)
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += (s, e) =>
+        {
+            var dlg = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
+            if (dlg == null) return;
+            t.Dispose();
+            dlg.DialogResult = result;
+        };
+        t.Start();
+    }
+
+    public void Dispose()
+    {
+        _form?.Dispose();
+        try { Directory.Delete(Dir, true); } catch { }
+    }
+}

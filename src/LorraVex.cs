@@ -327,7 +327,9 @@ public partial class MainForm : Form
                     _ensureVisibleIndex  = -1;
                     if (!cts.IsCancellationRequested)
                     {
-                        SetStatus($"{total} 枚  [{Path.GetFileName(_currentFolder)}]");
+                        // 読み直しの前の操作結果があれば、一覧の件数の代わりにそれを残す
+                        SetStatus(_statusAfterLoad ?? $"{total} 枚  [{Path.GetFileName(_currentFolder)}]");
+                        _statusAfterLoad = null;
                         UpdateStatusBar();
                     }
                     if (!ShowPreloadProgress())

@@ -46,6 +46,7 @@ public partial class MainForm : Form
     private bool _displayBatchActive;
     private string? _pendingRenamePath;
     private string? _selectAfterLoadPath;
+    private string? _statusAfterLoad;
 
     // ─── クリップボード・レイアウト ────────────────────────────────────────
     private List<string>? _clipboardFiles;
@@ -210,6 +211,9 @@ public partial class MainForm : Form
     }
 
     private void SetStatus(string text) => _lblStatus.Text = text;
+
+    /// <summary>一覧の読み直しが終わっても残す操作結果。</summary>
+    private void SetStatusAfterLoad(string text) => SetStatus(_statusAfterLoad = text);
 
     private void UpdateStatusBar()
     {

@@ -14,20 +14,6 @@ public partial class MainForm : Form
     private ToolStripMenuItem MakeAddBookmarkMenuItem(string path) => throw new NotImplementedException();
     private ToolStripMenuItem MakeBookmarkTransferMenuItem(List<int> targets, string label, bool copy) => throw new NotImplementedException();
 
-    private void CopyToClipboard(List<int> targets, bool cut) => throw new NotImplementedException();
-    private void DoPaste() => throw new NotImplementedException();
-    private void PasteFiles() => throw new NotImplementedException();
-    private void DeleteFiles(List<int> indices) => throw new NotImplementedException();
-    private void DoDeleteToRecycleBin(ref List<int> targets) => throw new NotImplementedException();
-    private void DoMoveWithDialog(string[] paths) => throw new NotImplementedException();
-    private void DoCopyWithDialog(string[] paths) => throw new NotImplementedException();
-    private void DoMoveToFolderMulti(List<int> targets) => throw new NotImplementedException();
-    private void DoCopyToFolderMulti(List<int> targets) => throw new NotImplementedException();
-    private void DoCopyFromZipTo(List<int> targets) => throw new NotImplementedException();
-    private void DoZipCompress(List<int> targets) => throw new NotImplementedException();
-    private void DoZipExtract(int idx) => throw new NotImplementedException();
-    private void TransferAndReport(IEnumerable<string> paths, string dest, bool copy) => throw new NotImplementedException();
-    private void DoConvertImages(List<int> targets, string format) => throw new NotImplementedException();
 
     private string? ResolveLnk(string path) => throw new NotImplementedException();
     private void DoCreateShortcut(string path) => throw new NotImplementedException();

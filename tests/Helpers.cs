@@ -76,6 +76,7 @@ public abstract class UiTest : IDisposable
 
     public void Dispose()
     {
+        if (_form != null) Get<CancellationTokenSource>(_form, "_cts").Cancel();
         _form?.Dispose();
         try { Directory.Delete(Dir, true); } catch { }
     }

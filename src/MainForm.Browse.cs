@@ -65,6 +65,7 @@ public partial class MainForm : Form
         if (AppSettings.WindowMaximized) WindowState = FormWindowState.Maximized;
         _trkThumb.Value = Math.Max(_trkThumb.Minimum, Math.Min(_trkThumb.Maximum, AppSettings.ThumbnailSize));
         UpdateSortButtons(AppSettings.SortMode);
+        BuildBookmarkTree();
         // サムネイル欄のキーはフォームのキーハンドラへ（矢印キーも入力キーとして受ける）
         _thumbPanel.PreviewKeyDown += (s, e) => e.IsInputKey = true;
         _thumbPanel.KeyDown += (s, e) => OnKeyDown(e);

@@ -2,17 +2,6 @@ namespace LorraVex;
 
 public partial class MainForm : Form
 {
-    private void BookmarkTree_NodeMouseClick(object? sender, TreeNodeMouseClickEventArgs e) => throw new NotImplementedException();
-    private void BookmarkTree_NodeMouseDoubleClick(object? sender, TreeNodeMouseClickEventArgs e) => throw new NotImplementedException();
-    private void BookmarkTree_MouseUp(object? sender, MouseEventArgs e) => throw new NotImplementedException();
-    private void BookmarkTree_AfterLabelEdit(object? sender, NodeLabelEditEventArgs e) => throw new NotImplementedException();
-    private void BookmarkTree_DragOver(object? sender, DragEventArgs e) => throw new NotImplementedException();
-    private void BookmarkTree_DragDrop(object? sender, DragEventArgs e) => throw new NotImplementedException();
-    private void BookmarkTree_ItemDrag(object? sender, ItemDragEventArgs e) => throw new NotImplementedException();
-    private void BookmarkTree_AfterExpandCollapse(object? sender, TreeViewEventArgs e) => throw new NotImplementedException();
-    private void AddCurrentFolderToBookmark() => throw new NotImplementedException();
-    private ToolStripMenuItem MakeAddBookmarkMenuItem(string path) => throw new NotImplementedException();
-    private ToolStripMenuItem MakeBookmarkTransferMenuItem(List<int> targets, string label, bool copy) => throw new NotImplementedException();
 
 
     private string? ResolveLnk(string path) => throw new NotImplementedException();

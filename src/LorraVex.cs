@@ -39,6 +39,9 @@ public partial class MainForm : Form
         _currentFolder = folder;
         if (startIndex == 0)
             _items = DirectoryScanner.Scan(folder, includeAllFiles: false, SortOrder.Name);
+        // 検索中は名前に検索語を含むものだけ
+        if (startIndex == 0 && _searchText.Length > 0)
+            _items = _items.Where(i => i.Name.IndexOf(_searchText, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
 
         // 開始位置以降のサムネイルを破棄して再構築
         _thumbPanel.SuspendLayout();

@@ -66,6 +66,8 @@ public partial class MainForm : Form
         _trkThumb.Value = Math.Max(_trkThumb.Minimum, Math.Min(_trkThumb.Maximum, AppSettings.ThumbnailSize));
         UpdateSortButtons(AppSettings.SortMode);
         BuildBookmarkTree();
+        UpdateViewButtons();
+        ApplyFontSize();
         // サムネイル欄のキーはフォームのキーハンドラへ（矢印キーも入力キーとして受ける）
         _thumbPanel.PreviewKeyDown += (s, e) => e.IsInputKey = true;
         _thumbPanel.KeyDown += (s, e) => OnKeyDown(e);
@@ -103,6 +105,11 @@ public partial class MainForm : Form
         _selectedIndex = _lastClickedIndex = -1;
         _pendingSelectIndex = _ensureVisibleIndex = -1;
         _pendingScrollToBottom = false;
+        if (path != _currentFolder && _searchText.Length > 0)
+        {
+            _searchText = _txtSearch.Text = "";
+            _btnSearchClear.Visible = false;
+        }
         _txtPath.Text = path;
         AppSettings.AddFolderHistory(path);
         BeginLoad(path);
@@ -146,7 +153,7 @@ public partial class MainForm : Form
         var lbl = new Label
         {
             Tag       = "fname",
-            Text      = AppSettings.ShowExtension || item.Kind == ItemKind.Folder ? item.Name : Path.GetFileNameWithoutExtension(item.Name),
+            Text      = ThumbLabelText(item),
             Bounds    = new Rectangle(0, size + 2, size + 2, 20),
             ForeColor = GetNameColor(item.Kind),
             Font      = _fnameFont,

@@ -8,7 +8,6 @@ public partial class MainForm : Form
     private void DoCreateShortcut(string path) => throw new NotImplementedException();
     private static bool ShellExecuteEx(ref SHELLEXECUTEINFO info) => throw new NotImplementedException();
 
-    private void OpenViewer(int idx) => throw new NotImplementedException();
 
 
     private void BtnSettings_Click(object? sender, EventArgs e) => throw new NotImplementedException();

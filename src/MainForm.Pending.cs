@@ -4,9 +4,6 @@ public partial class MainForm : Form
 {
 
 
-    private string? ResolveLnk(string path) => throw new NotImplementedException();
-    private void DoCreateShortcut(string path) => throw new NotImplementedException();
-    private static bool ShellExecuteEx(ref SHELLEXECUTEINFO info) => throw new NotImplementedException();
 
 
 

@@ -60,6 +60,20 @@ public abstract class UiTest : IDisposable
         return path;
     }
 
+    /// <summary>An item of the context menu on screen, by the starts of its texts down the submenus (Mono's list of tool strips).</summary>
+    protected static ToolStripItem MenuItem(params string[] texts)
+    {
+        var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        ToolStripItemCollection items = strips.Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible).Items;
+        ToolStripItem item = null!;
+        foreach (var t in texts)
+        {
+            item = items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(t));
+            items = (item as ToolStripMenuItem)?.DropDownItems!;
+        }
+        return item;
+    }
+
     /// <summary>Closes the next modal MessageBox (or dialog) with the given result while the test waits in it.</summary>
     protected static void AnswerDialog(DialogResult result)
     {

@@ -57,6 +57,7 @@ public partial class MainForm : Form
     public MainForm()
     {
         AppSettings.Load();
+        if (AppSettings.ClearOrphanedCacheOnStartup) ThumbnailCache.ClearOrphaned();
         _fnameFont = new Font("Meiryo UI", AppSettings.FileNameFontSize);
         InitializeComponent();
         StartPosition = FormStartPosition.Manual;
@@ -110,6 +111,9 @@ public partial class MainForm : Form
             _searchText = _txtSearch.Text = "";
             _btnSearchClear.Visible = false;
         }
+        // 前のフォルダの先読みは止める
+        _thumbCts?.Cancel();
+        _thumbCts = null;
         _txtPath.Text = path;
         AppSettings.AddFolderHistory(path);
         BeginLoad(path);

@@ -75,6 +75,7 @@ public class FileOpsTests : UiTest
         MakeImage("x/1.png");
         string zip = Path.Combine(Dir, "p.zip");
         ZipFile.CreateFromDirectory(Path.Combine(Dir, "x"), zip);
+        Directory.Delete(Path.Combine(Dir, "x"), true);
         var before = File.ReadAllBytes(zip);
         var f = Open(Dir, "<ConfirmBeforeDelete>false</ConfirmBeforeDelete>");
         Call(f, "OnItemActivate", 0);
@@ -88,6 +89,7 @@ public class FileOpsTests : UiTest
             Call(f, name, args);
         }
         Assert.Equal(before, File.ReadAllBytes(zip));
-        Assert.Equal(new[] { "p.zip", "x" }, Directory.GetFileSystemEntries(Dir).Select(Path.GetFileName).Where(n => n != ".cache").OrderBy(n => n));
+        Assert.Equal(new[] { "1.png" }, Names(f));
+        Assert.Equal(new[] { "p.zip" }, Directory.GetFileSystemEntries(Dir).Select(Path.GetFileName).Where(n => n != ".cache"));
     }
 }

@@ -12,6 +12,7 @@ public abstract class UiTest : IDisposable
 {
     protected readonly string Dir = Path.Combine(Path.GetTempPath(), "lvx-" + Guid.NewGuid().ToString("N"));
     private MainForm? _form;
+    private readonly List<System.Windows.Forms.Timer> _dialogs = new();
 
     protected UiTest() => Directory.CreateDirectory(Dir);
 
@@ -21,12 +22,12 @@ public abstract class UiTest : IDisposable
             $"<Settings><LastFolder>{folder}</LastFolder><SortMode>NameAsc</SortMode><StartupMode>LastFolder</StartupMode>" +
             $"<CacheDirUseDefault>false</CacheDirUseDefault><CacheDirCustom>{Dir}/.cache</CacheDirCustom>{extra}</Settings>");
 
-    protected MainForm Open(string folder, string extra = "")
+    protected MainForm Open(string folder, string extra = "", bool waitLoaded = true)
     {
         Settings(folder, extra);
         _form = new MainForm();
         _form.Show();
-        Pump(() => Loaded(_form));
+        if (waitLoaded) Pump(() => Loaded(_form));
         return _form;
     }
 
@@ -74,15 +75,18 @@ public abstract class UiTest : IDisposable
         return item;
     }
 
-    /// <summary>Closes the next modal MessageBox (or dialog) with the given result while the test waits in it.</summary>
-    protected static void AnswerDialog(DialogResult result)
+    /// <summary>Closes the next modal MessageBox (or dialog) with the given result, after edit, while the test waits in it.</summary>
+    protected void AnswerDialog(DialogResult result, Action<Form>? edit = null)
     {
         var t = new System.Windows.Forms.Timer { Interval = 100 };
+        _dialogs.Add(t);
         t.Tick += (s, e) =>
         {
             var dlg = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
             if (dlg == null) return;
             t.Dispose();
+            _dialogs.Remove(t);
+            edit?.Invoke(dlg);
             dlg.DialogResult = result;
         };
         t.Start();
@@ -93,5 +97,7 @@ public abstract class UiTest : IDisposable
         if (_form != null) Get<CancellationTokenSource>(_form, "_cts").Cancel();
         _form?.Dispose();
         try { Directory.Delete(Dir, true); } catch { }
+        _dialogs.ForEach(t => t.Dispose());
+        Assert.True(_dialogs.Count == 0, "a dialog that was answered for did not open");
     }
 }

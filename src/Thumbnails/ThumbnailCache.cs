@@ -112,6 +112,24 @@ public static class ThumbnailCache
         return new Bitmap(img);
     }
 
+    /// <summary>ディスクキャッシュだけを作る（メモリには残さない）。</summary>
+    public static void Preload(string path) => LoadOrBuild(path, AppSettings.ThumbnailSize)?.Dispose();
+
+    /// <summary>元画像（zip の中の画像なら zip）が無くなったキャッシュファイルを消す。</summary>
+    public static void ClearOrphaned()
+    {
+        try
+        {
+            foreach (var file in Directory.GetFiles(AppSettings.CacheDir, "*.thumb"))
+            {
+                string? src = SourceOf(file);
+                if (src != null && ZipBrowser.TryParse(src, out var zipFile, out _)) src = zipFile;
+                if (src == null || !File.Exists(src)) File.Delete(file);
+            }
+        }
+        catch { }
+    }
+
     /// <summary>キャッシュファイルの先頭行から元のパスを読む。</summary>
     public static string? SourceOf(string cacheFile)
     {

@@ -72,6 +72,9 @@ public partial class MainForm : Form
         // サムネイル欄のキーはフォームのキーハンドラへ（矢印キーも入力キーとして受ける）
         _thumbPanel.PreviewKeyDown += (s, e) => e.IsInputKey = true;
         _thumbPanel.KeyDown += (s, e) => OnKeyDown(e);
+        // アドレスバーの補完候補はフォルダの履歴
+        _txtPath.AutoCompleteMode   = AutoCompleteMode.SuggestAppend;
+        _txtPath.AutoCompleteSource = AutoCompleteSource.CustomSource;
         Load += (s, e) =>
         {
             try
@@ -116,6 +119,8 @@ public partial class MainForm : Form
         _thumbCts = null;
         _txtPath.Text = path;
         AppSettings.AddFolderHistory(path);
+        _txtPath.AutoCompleteCustomSource.Clear();
+        _txtPath.AutoCompleteCustomSource.AddRange(AppSettings.FolderHistory.ToArray());
         BeginLoad(path);
 
         // 上の階層へ戻ったときは来たフォルダ（zip）を選択する

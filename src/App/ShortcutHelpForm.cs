@@ -54,6 +54,8 @@ public class ShortcutHelpForm : Form
         for (int i = 0; i < Keys.GetLength(0); i++)
             list.Items.Add(new ListViewItem(new[] { Keys[i, 0], Keys[i, 1] }));
         Controls.Add(list);
+        KeyPreview = true;
+        KeyDown += (s, e) => { if (e.KeyCode == System.Windows.Forms.Keys.Escape) Close(); };
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)

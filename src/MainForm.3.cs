@@ -215,7 +215,7 @@ public partial class MainForm : Form
         _toolbar2.Items.Add(_btnSettings);
 
         // ─── サムネイルエリア（スクロール可能） ──────────────────────────────
-        _thumbPanel = new FlowLayoutPanel
+        _thumbPanel = new ThumbFlowPanel
         {
             Dock       = DockStyle.Fill,
             BackColor  = Color.FromArgb(22, 22, 22),

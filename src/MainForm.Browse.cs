@@ -258,3 +258,27 @@ public partial class MainForm : Form
         return true;
     }
 }
+
+/// <summary>
+/// サムネイル欄。Mono の FlowLayoutPanel はレイアウトのたびに子を先頭の位置に並べ直してスクロールを失うので、
+/// Mono では先頭に戻してからレイアウトし、元のスクロール位置に戻す（.NET ではそのまま）。
+/// </summary>
+internal class ThumbFlowPanel : FlowLayoutPanel
+{
+    private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+    private bool _relayout;
+
+    protected override void OnLayout(LayoutEventArgs levent)
+    {
+        int y = VerticalScroll.Value;
+        if (!IsMono || _relayout || y == 0) { base.OnLayout(levent); return; }
+        _relayout = true;
+        try
+        {
+            AutoScrollPosition = Point.Empty;
+            base.OnLayout(levent);
+            AutoScrollPosition = new Point(0, y);
+        }
+        finally { _relayout = false; }
+    }
+}

@@ -43,6 +43,18 @@ public class BrowseTests : UiTest
     }
 
     [Fact]
+    public void SelectionPastLoadedThumbnailsLoadsUpToIt()
+    {
+        for (int i = 0; i < 12; i++) MakeImage($"{i:00}.png");
+        var f = Open(Dir, "<ThumbnailSize>800</ThumbnailSize>", waitLoaded: false);
+        Pump(() => Status(f).Contains("件表示済み"));
+        Assert.True(Get<int>(f, "_loadedUpto") < 10);
+        Call(f, "SelectThumb", 10, false, false, true);
+        Pump(() => Get<Dictionary<int, PictureBox>>(f, "_thumbMap").ContainsKey(10));
+        Assert.Equal(new[] { 10 }, Get<HashSet<int>>(f, "_selectedIndices"));
+    }
+
+    [Fact]
     public void SecondLoadComesFromDiskCache()
     {
         string img = MakeImage("c.png", color: Color.Red);

@@ -201,7 +201,7 @@ public partial class MainForm : Form
 
     private void BookmarkTree_DragOver(object? sender, DragEventArgs e)
     {
-        var target = _bookmarkTree.GetNodeAt(_bookmarkTree.PointToClient(new Point(e.X, e.Y)));
+        var target = TreeNodeAt(_bookmarkTree, e);
         if (e.Data!.GetDataPresent(typeof(TreeNode)))
             e.Effect = target != null ? DragDropEffects.Move : DragDropEffects.None;
         else if (e.Data.GetDataPresent(DataFormats.FileDrop) && target?.Tag is string p && Directory.Exists(p))
@@ -213,7 +213,7 @@ public partial class MainForm : Form
     /// <summary>ブックマークを別のカテゴリ・位置へ並べ替える。サムネイルはそのフォルダへ移動（Ctrl: コピー）。</summary>
     private void BookmarkTree_DragDrop(object? sender, DragEventArgs e)
     {
-        var target = _bookmarkTree.GetNodeAt(_bookmarkTree.PointToClient(new Point(e.X, e.Y)));
+        var target = TreeNodeAt(_bookmarkTree, e);
         if (target == null) return;
         if (e.Data!.GetData(typeof(TreeNode)) is TreeNode { Tag: string path } dragged)
         {

@@ -150,20 +150,20 @@ public partial class MainForm : Form
         menu.Show(_folderTree, e.Location);
     }
 
-    /// <summary>ドロップ先のノードのフォルダ。</summary>
-    private string? TreeDropTarget(TreeView tree, DragEventArgs e) =>
-        tree.GetNodeAt(tree.PointToClient(new Point(e.X, e.Y)))?.Tag as string;
+    /// <summary>ドラッグ中のマウスの下のノード。</summary>
+    private static TreeNode? TreeNodeAt(TreeView tree, DragEventArgs e) =>
+        tree.GetNodeAt(tree.PointToClient(new Point(e.X, e.Y)));
 
     private void FolderTree_DragOver(object? sender, DragEventArgs e)
     {
-        bool ok = e.Data!.GetDataPresent(DataFormats.FileDrop) && Directory.Exists(TreeDropTarget(_folderTree, e));
+        bool ok = e.Data!.GetDataPresent(DataFormats.FileDrop) && Directory.Exists(TreeNodeAt(_folderTree, e)?.Tag as string);
         // Ctrl（KeyState 8）を押していればコピー、それ以外は移動
         e.Effect = !ok ? DragDropEffects.None : (e.KeyState & 8) != 0 ? DragDropEffects.Copy : DragDropEffects.Move;
     }
 
     private void FolderTree_DragDrop(object? sender, DragEventArgs e)
     {
-        string? dest = TreeDropTarget(_folderTree, e);
+        string? dest = TreeNodeAt(_folderTree, e)?.Tag as string;
         if (dest == null || e.Data!.GetData(DataFormats.FileDrop) is not string[] paths) return;
         TransferAndReport(paths, dest, copy: (e.KeyState & 8) != 0);
     }

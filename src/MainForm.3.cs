@@ -72,7 +72,7 @@ public partial class MainForm : Form
         };
         _toolbar.Renderer = new DarkToolStripRenderer();
 
-        _txtPath = new ToolStripTextBox
+        _txtPath = new ToolbarTextBox
         {
             Alignment  = ToolStripItemAlignment.Left,
             Width      = 800,   // Resize で LayoutToolbarPathBox が上書きする
@@ -119,7 +119,7 @@ public partial class MainForm : Form
 
         var lblSearch = new ToolStripLabel { Text = "🔍", Alignment = ToolStripItemAlignment.Left, ForeColor = Color.FromArgb(150,150,150) };
         _toolbar.Items.Add(lblSearch);
-        _txtSearch = new ToolStripTextBox
+        _txtSearch = new ToolbarTextBox
         {
             Alignment  = ToolStripItemAlignment.Left,
             Width      = 200,

@@ -65,6 +65,7 @@ public partial class MainForm : Form
         Size     = AppSettings.WindowSize;
         if (AppSettings.WindowMaximized) WindowState = FormWindowState.Maximized;
         _trkThumb.Value = Math.Max(_trkThumb.Minimum, Math.Min(_trkThumb.Maximum, AppSettings.ThumbnailSize));
+        TrkThumb_ValueChanged(_trkThumb, EventArgs.Empty);
         UpdateSortButtons(AppSettings.SortMode);
         BuildBookmarkTree();
         UpdateViewButtons();
@@ -72,6 +73,8 @@ public partial class MainForm : Form
         // サムネイル欄のキーはフォームのキーハンドラへ（矢印キーも入力キーとして受ける）
         _thumbPanel.PreviewKeyDown += (s, e) => e.IsInputKey = true;
         _thumbPanel.KeyDown += (s, e) => OnKeyDown(e);
+        // 検索のクリアボタンが出入りしたらアドレス欄の幅を取り直す
+        _btnSearchClear.VisibleChanged += (s, e) => LayoutToolbarPathBox();
         // アドレスバーの補完候補はフォルダの履歴
         _txtPath.AutoCompleteMode   = AutoCompleteMode.SuggestAppend;
         _txtPath.AutoCompleteSource = AutoCompleteSource.CustomSource;
@@ -265,7 +268,7 @@ public partial class MainForm : Form
 /// </summary>
 internal class ThumbFlowPanel : FlowLayoutPanel
 {
-    private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+    internal static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
     private bool _relayout;
 
     protected override void OnLayout(LayoutEventArgs levent)
@@ -281,4 +284,14 @@ internal class ThumbFlowPanel : FlowLayoutPanel
         }
         finally { _relayout = false; }
     }
+}
+
+/// <summary>
+/// ツールバーの入力欄。Mono のツールバーは AutoSize = false の項目も推奨サイズ（文字の幅）で並べるので、
+/// Mono では設定した幅を推奨サイズとして返す（.NET ではそのまま）。
+/// </summary>
+internal class ToolbarTextBox : ToolStripTextBox
+{
+    public override Size GetPreferredSize(Size constrainingSize) =>
+        ThumbFlowPanel.IsMono && !AutoSize ? Size : base.GetPreferredSize(constrainingSize);
 }

@@ -40,7 +40,7 @@ public partial class MainForm : Form
             });
         }
         int done = Thread.VolatileRead(ref _preloadDone);
-        if (_thumbCts.IsCancellationRequested || done >= _preloadTotal) return false;
+        if (_thumbCts.IsCancellationRequested || done >= _preloadTotal) { UpdateStatusBar(); return false; }
         SetProgress(done, _preloadTotal);
         _lblRight.Text = $"先読み {done} / {_preloadTotal}";
         return true;

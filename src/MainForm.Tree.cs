@@ -129,12 +129,15 @@ public partial class MainForm : Form
         e.Node.Collapse();
         e.Node.Nodes.Clear();
         e.Node.Nodes.Add(new TreeNode("…"));
-        SetStatus($"✓ リネーム完了: {name}");
+        string done = $"✓ リネーム完了: {name}";
+        SetStatus(done);
         if (_currentFolder == null || InZip) return;
         if (IsSameOrUnder(oldPath, _currentFolder))
             LoadFolder(newPath + _currentFolder.Substring(oldPath.TrimEnd(Path.DirectorySeparatorChar).Length), pushHistory: false);
         else if (IsSameOrUnder(_currentFolder, Path.GetDirectoryName(newPath)!))
             LoadFolder(_currentFolder, pushHistory: false);
+        else return;
+        SetStatusAfterLoad(done);
     }
 
     private void FolderTree_MouseUp(object? sender, MouseEventArgs e)

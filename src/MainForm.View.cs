@@ -84,9 +84,9 @@ public partial class MainForm : Form
 
     private void TrkThumb_ValueChanged(object? sender, EventArgs e)
     {
+        _lblThumbTitle.Text = $"サムネイル: {_trkThumb.Value}";
         if (_trkThumb.Value == AppSettings.ThumbnailSize) return;
         AppSettings.ThumbnailSize = _trkThumb.Value;
-        _lblThumbTitle.Text = $"サムネイル: {_trkThumb.Value}";
         _thumbSizeTimer?.Dispose();
         _thumbSizeTimer = new System.Windows.Forms.Timer { Interval = 400 };
         _thumbSizeTimer.Tick += (s, ev) =>

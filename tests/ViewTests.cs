@@ -40,8 +40,13 @@ public class ViewTests : UiTest
         MakeImage("dog.png");
         MakeImage("cat2.png");
         var f = Open(Dir);
-        Get<ToolStripTextBox>(f, "_txtSearch").Text = "CAT";
-        Call(f, "TxtSearch_KeyDown", null, new KeyEventArgs(Keys.Enter));
+        // the toolbar's own box, as the form lays it out: shown, 200 px wide, inside the toolbar
+        var box = Get<ToolStripTextBox>(f, "_txtSearch");
+        Assert.True(box.TextBox.Visible);
+        Assert.Equal(200, box.TextBox.Width);
+        Assert.True(Get<ToolStrip>(f, "_toolbar").ClientRectangle.Contains(box.TextBox.Bounds));
+        box.Text = "CAT";
+        Call(box.TextBox, "OnKeyDown", new KeyEventArgs(Keys.Enter));
         Pump(() => Loaded(f));
         Assert.Equal(new[] { "Cat1.png", "cat2.png" }, Names(f));
         Call(f, "ClearSearch");

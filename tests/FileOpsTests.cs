@@ -6,11 +6,11 @@ namespace LorraVex.Tests;
 public class FileOpsTests : UiTest
 {
     [Fact]
-    public void CutAndPasteMovesAndOverwritesWithoutAsking()
+    public void CutAndPasteMovesAndOverwritesWithoutAskingAndShowsTheNewThumbnail()
     {
         string a = MakeImage("src/a.png", color: Color.Green);
         MakeImage("src/b.png");
-        MakeImage("dst/a.png", color: Color.Blue);
+        MakeImage("dst/a.png", 10, 10, Color.Blue);
         var f = Open(Path.Combine(Dir, "src"), "<ConfirmBeforeOverwrite>false</ConfirmBeforeOverwrite>");
         var bytes = File.ReadAllBytes(a);
         Call(f, "CopyToClipboard", new List<int> { 0, 1 }, true);
@@ -21,6 +21,8 @@ public class FileOpsTests : UiTest
         Assert.Equal(new[] { "a.png", "b.png" }, Names(f));
         Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "src")));
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(Dir, "dst", "a.png")));
+        // the overwritten file's thumbnail is built again, not the one shown before the paste
+        Assert.Equal(Color.Green.ToArgb(), ((Bitmap)Get<Dictionary<int, PictureBox>>(f, "_thumbMap")[0].Image).GetPixel(5, 5).ToArgb());
         Assert.Null(Get<List<string>>(f, "_clipboardFiles"));
         Assert.StartsWith("移動: 2 件完了", Status(f));
     }

@@ -20,7 +20,8 @@ public static class ThumbnailCache
     public static Bitmap? Get(string path)
     {
         int size = AppSettings.ThumbnailSize;
-        string key = size + "|" + path;
+        // 元画像の更新日時とサイズも鍵に入れ、変わったファイルは作り直す
+        string key = size + "|" + path + "|" + Stamp(path);
         if (_memory.TryGetValue(key, out var bmp)) return bmp;
         bmp = LoadOrBuild(path, size);
         if (bmp == null) return null;

@@ -3,8 +3,8 @@ namespace LorraVex;
 public partial class MainForm : Form
 {
     // 体験版の上限（カテゴリ数・ブックマークの合計数）
-    private const int TrialMaxCategories = 3;
-    private const int TrialMaxBookmarks  = 10;
+    internal const int TrialMaxCategories = 3;
+    internal const int TrialMaxBookmarks  = 10;
 
     // ツリーを作り直している間の展開・折りたたみは保存しない
     private bool _bookmarkBuilding;

@@ -248,6 +248,15 @@ public static class AppSettings
             // list empty; Bookmarks and the UI rely on at least one category existing.
             if (BookmarkCategories.Count == 0)
                 BookmarkCategories.Add(new BookmarkCategory { Name = "未分類" });
+            // 体験版: ファイルにあっても上限を超えるカテゴリ・ブックマークは（ファイルの順で後ろから）読まない
+            if (BookmarkCategories.Count > MainForm.TrialMaxCategories)
+                BookmarkCategories.RemoveRange(MainForm.TrialMaxCategories, BookmarkCategories.Count - MainForm.TrialMaxCategories);
+            int room = MainForm.TrialMaxBookmarks;
+            foreach (var bc in BookmarkCategories)
+            {
+                if (bc.Paths.Count > room) bc.Paths.RemoveRange(room, bc.Paths.Count - room);
+                room -= bc.Paths.Count;
+            }
 
             // ブックマーク展開状態
             BookmarkExpandedCategories.Clear();

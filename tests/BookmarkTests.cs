@@ -49,10 +49,12 @@ public class BookmarkTests : UiTest
     }
 
     [Fact]
-    public void TrialRefusesFourthCategoryAndEleventhBookmark()
+    public void TrialLoadsThreeCategoriesAndTenBookmarksFromTheFileAndRefusesMore()
     {
-        var folders = string.Concat(Enumerable.Range(0, 10).Select(i => $"<Folder>{Dir}/{i}</Folder>"));
-        var f = Open(Dir, $"<BookmarkCategories><Category name=\"A\">{folders}</Category><Category name=\"B\" /><Category name=\"C\" /></BookmarkCategories>");
+        string Folders(int from, int n) => string.Concat(Enumerable.Range(from, n).Select(i => $"<Folder>{Dir}/{i}</Folder>"));
+        var f = Open(Dir, $"<BookmarkCategories><Category name=\"A\">{Folders(0, 6)}</Category><Category name=\"B\">{Folders(6, 5)}</Category>" +
+            "<Category name=\"C\" /><Category name=\"D\" /></BookmarkCategories>");
+        Assert.Equal(new[] { 6, 4, 0 }, Get<TreeView>(f, "_bookmarkTree").Nodes.Cast<TreeNode>().Select(n => n.Nodes.Count));
         AnswerDialog(DialogResult.OK);
         Call(f, "AddCategory");
         AnswerDialog(DialogResult.OK);

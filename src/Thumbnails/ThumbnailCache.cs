@@ -21,9 +21,10 @@ public static class ThumbnailCache
     {
         int size = AppSettings.ThumbnailSize;
         // 元画像の更新日時とサイズも鍵に入れ、変わったファイルは作り直す
-        string key = size + "|" + path + "|" + Stamp(path);
+        string? stamp = Stamp(path);
+        string key = size + "|" + path + "|" + stamp;
         if (_memory.TryGetValue(key, out var bmp)) return bmp;
-        bmp = LoadOrBuild(path, size);
+        bmp = LoadOrBuild(path, size, stamp);
         if (bmp == null) return null;
         var shared = _memory.GetOrAdd(key, bmp);
         if (shared != bmp) bmp.Dispose();
@@ -66,19 +67,22 @@ public static class ThumbnailCache
         return Path.Combine(AppSettings.CacheDir, string.Concat(hash.Select(b => b.ToString("x2"))) + ".thumb");
     }
 
-    /// <summary>元画像の更新日時とサイズ。zip の中の画像は zip ファイルのもの。</summary>
+    /// <summary>元画像の更新日時とサイズ。zip の中の画像は zip ファイルのもの。読めなければ null。</summary>
     private static string? Stamp(string path)
-    {
-        string file = ZipBrowser.TryParse(path, out var zipFile, out _) ? zipFile : path;
-        var fi = new FileInfo(file);
-        return fi.Exists ? fi.LastWriteTimeUtc.Ticks + "\t" + fi.Length : null;
-    }
-
-    private static Bitmap? LoadOrBuild(string path, int size)
     {
         try
         {
-            string? stamp = Stamp(path);
+            string file = ZipBrowser.TryParse(path, out var zipFile, out _) ? zipFile : path;
+            var fi = new FileInfo(file);
+            return fi.Exists ? fi.LastWriteTimeUtc.Ticks + "\t" + fi.Length : null;
+        }
+        catch { return null; }
+    }
+
+    private static Bitmap? LoadOrBuild(string path, int size, string? stamp)
+    {
+        try
+        {
             if (stamp == null) return null;
             string header = path + "\t" + stamp + "\n";
             string cacheFile = CacheFileOf(path, size);
@@ -114,7 +118,7 @@ public static class ThumbnailCache
     }
 
     /// <summary>ディスクキャッシュだけを作る（メモリには残さない）。</summary>
-    public static void Preload(string path) => LoadOrBuild(path, AppSettings.ThumbnailSize)?.Dispose();
+    public static void Preload(string path) => LoadOrBuild(path, AppSettings.ThumbnailSize, Stamp(path))?.Dispose();
 
     /// <summary>元画像（zip の中の画像なら zip）が無くなったキャッシュファイルを消す。</summary>
     public static void ClearOrphaned()

@@ -232,7 +232,7 @@ public partial class MainForm : Form
             _thumbPanel.AutoScrollPosition = new Point(-ap.X, -ap.Y + delta);
         };
         // マウスが入ったとき（クリックなし）にフォーカスを移して矢印キースクロールを有効化
-        _thumbPanel.MouseEnter += (s, e) => _thumbPanel.Focus();
+        _thumbPanel.MouseEnter += (s, e) => { if (!IsRenaming()) _thumbPanel.Focus(); };
         _thumbPanel.MouseMove  += (s, e) =>
         {
             if (!_thumbPanel.Focused && !IsRenaming()) _thumbPanel.Focus();

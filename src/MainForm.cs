@@ -356,7 +356,7 @@ public partial class MainForm : Form
         }
         if(wrapper == null) return;
 
-        string nameWithoutExt = Path.GetFileNameWithoutExtension(item.Name);
+        string nameWithoutExt = item.Kind == ItemKind.Folder ? item.Name : Path.GetFileNameWithoutExtension(item.Name);
         string ext            = item.Kind == ItemKind.Folder ? "" : Path.GetExtension(item.Name);
 
         // TextBoxをwrapperの同じ位置・幅に配置

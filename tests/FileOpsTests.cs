@@ -28,6 +28,25 @@ public class FileOpsTests : UiTest
     }
 
     [Fact]
+    public void InlineRenameKeepsADottedFolderNameAndStaysOpenWhenThePointerEnters()
+    {
+        Directory.CreateDirectory(Path.Combine(Dir, "my.dir"));
+        var f = Open(Dir);
+        Call(f, "StartRename", 0);
+        Pump(() => true, 300);
+        var panel = Get<FlowLayoutPanel>(f, "_thumbPanel");
+        var txt = panel.Controls[0].Controls.OfType<TextBox>().Single();
+        Call(panel, "OnMouseEnter", EventArgs.Empty);
+        Pump(() => true, 300);
+        Assert.True((bool)Call(f, "IsRenaming")!);
+        Assert.Equal("my.dir", txt.Text);
+        txt.Text = "your.dir";
+        Call(txt, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+        Assert.True(Directory.Exists(Path.Combine(Dir, "your.dir")));
+        Assert.Equal("✓ リネーム完了: your.dir", Status(f));
+    }
+
+    [Fact]
     public void DeleteRemovesTheSelectedFile()
     {
         MakeImage("a.png");

@@ -162,6 +162,8 @@ public partial class MainForm : Form
                 }
             }
             catch (OperationCanceledException) { }
+            // Once cancelled no tick dequeues again, so what is left in the queue is disposed here.
+            while (cts.IsCancellationRequested && pendingImages.TryDequeue(out var q)) q.Img?.Dispose();
         });
 
         // ---- UI タイマー ----
@@ -208,7 +210,7 @@ public partial class MainForm : Form
             {
                 while (pendingImages.TryDequeue(out var p))
                 {
-                    if (cts.IsCancellationRequested) break;
+                    if (cts.IsCancellationRequested) { p.Img?.Dispose(); break; }
 
                     if (_thumbMap.ContainsKey(p.Index))
                     {
@@ -444,7 +446,8 @@ internal class DarkToolStripRenderer : ToolStripProfessionalRenderer
         var g = e.Graphics;
         // A one-pixel inset keeps the fill inside the item bounds.
         var r = new Rectangle(1, 1, e.Item.Width - 2, e.Item.Height - 2);
-        using var bg = new SolidBrush(btn.BackColor);
+        using var bg = new SolidBrush(btn.Pressed ? ColorTable.ButtonPressedHighlight
+            : btn.Selected ? ColorTable.ButtonSelectedHighlight : btn.BackColor);
         g.FillRectangle(bg, r);
     }
 

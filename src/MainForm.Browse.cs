@@ -33,6 +33,7 @@ public partial class MainForm : Form
     private readonly Stack<string> _navHistory = new();
     private readonly Stack<string> _navForward = new();
     private ViewerForm _viewer;
+    private ContextMenuStrip? _thumbMenu;
 
     // ─── 読み込み ─────────────────────────────────────────────────────────
     private CancellationTokenSource _cts = new();

@@ -13,7 +13,9 @@ public partial class MainForm : Form
         if(!targets.Contains(idx)) { targets = new() { idx }; multiSel = false; }
         if(targets.Count == 0) return;
 
-        var menu = new ContextMenuStrip();
+        // The previous right-click's menu is disposed when the next one is made.
+        _thumbMenu?.Dispose();
+        var menu = _thumbMenu = new ContextMenuStrip();
 
         if(InZip)
         {
@@ -555,13 +557,13 @@ public partial class MainForm : Form
                 else if(target != null && File.Exists(target))
                 {
                     try { Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true }); }
-                    catch { }
+                    catch(Exception ex) { MessageBox.Show(ex.Message); }
                 }
                 break;
 
             case ItemKind.Other:
                 try { Process.Start(new ProcessStartInfo { FileName = item.Path, UseShellExecute = true }); }
-                catch { }
+                catch(Exception ex) { MessageBox.Show(ex.Message); }
                 break;
         }
     }

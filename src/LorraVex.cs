@@ -2,16 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Collections.Concurrent;
-using System.Drawing.Imaging;
 using System.Windows.Forms;
-using SkiaSharp;
 
 namespace LorraVex;
 
@@ -174,24 +170,24 @@ public partial class MainForm : Form
             if (cts.IsCancellationRequested) { _uiTimer?.Stop(); return; }
 
             // スクロール位置変化を監視してタイマーリセット（スクロール停止まで更新止め）
-            int curScrollY0 = -_thumbPanel.AutoScrollPosition.Y;
-            if (curScrollY0 != lastScrollY)
+            int curScrollY = -_thumbPanel.AutoScrollPosition.Y;
+            if (curScrollY != lastScrollY)
             {
-                lastScrollY = curScrollY0;
+                lastScrollY = curScrollY;
                 _scrollTimer?.Stop();
                 _scrollTimer?.Dispose();
                 // Every scroll change restarts a 300 ms timer, so loading is extended only after
                 // scrolling has paused.
                 _scrollTimer = new System.Windows.Forms.Timer { Interval = 300 };
-                _scrollTimer.Tick += (ss, ee) =>
+                _scrollTimer.Tick += (_, _) =>
                 {
                     _scrollTimer?.Stop();
                     _scrollTimer?.Dispose();
                     _scrollTimer = null;
-                    int s0 = -_thumbPanel.AutoScrollPosition.Y;
+                    int scrollY = -_thumbPanel.AutoScrollPosition.Y;
                     // One row of margin above the first visible row; the window only grows, never
                     // shrinks, so scrolling up reloads nothing.
-                    int firstVisible = Math.Max(0, s0 / itemH - 1);
+                    int firstVisible = Math.Max(0, scrollY / itemH - 1);
                     int want = Math.Min(total, (firstVisible + rows * 4) * cols);
                     if (want > Thread.VolatileRead(ref _loadedUpto))
                         Interlocked.Exchange(ref _loadedUpto, want);
@@ -260,8 +256,7 @@ public partial class MainForm : Form
             // 画像到着ごとに追随して対象サムネイルが見切れないようにする
             if (_ensureVisibleIndex >= 0 && _restoreScrollY == 0)
             {
-                PictureBox? ev;
-                if (_thumbMap.TryGetValue(_ensureVisibleIndex, out ev) && !ev.IsDisposed && ev.Parent != null)
+                if (_thumbMap.TryGetValue(_ensureVisibleIndex, out var ev) && !ev.IsDisposed && ev.Parent != null)
                 {
                     var cell = ev.Parent;
                     // cell が既に可視範囲内ならスクロール不要
@@ -270,8 +265,7 @@ public partial class MainForm : Form
                     else
                     {
                         _thumbPanel.ScrollControlIntoView(cell);
-                        int newY = _thumbPanel.AutoScrollPosition.Y;
-                        lastScrollY = -newY;
+                        lastScrollY = -_thumbPanel.AutoScrollPosition.Y;
                     }
                 }
                 else
@@ -282,8 +276,7 @@ public partial class MainForm : Form
             if (_pendingScrollToBottom && processed > 0)
             {
                 _thumbPanel.AutoScrollPosition = new Point(0, _thumbPanel.DisplayRectangle.Height);
-                int newY = _thumbPanel.AutoScrollPosition.Y;
-                lastScrollY = -newY;
+                lastScrollY = -_thumbPanel.AutoScrollPosition.Y;
             }
 
             // サムネイルが揃ったらペンディングのハイライトを適用
@@ -457,7 +450,7 @@ internal class DarkToolStripRenderer : ToolStripProfessionalRenderer
         var g = e.Graphics;
         // Drawn by hand in the separator colour, 4 px in from top and bottom.
         int cx = e.Item.Width / 2;
-        using var pen = new Pen(Color.FromArgb(0x3C, 0x3C, 0x3C));
+        using var pen = new Pen(ColorTable.SeparatorDark);
         g.DrawLine(pen, cx, 4, cx, e.Item.Height - 4);
     }
 }
@@ -468,21 +461,21 @@ internal class DarkToolStripRenderer : ToolStripProfessionalRenderer
 /// </summary>
 internal class DarkColorTable : ProfessionalColorTable
 {
-    public override System.Drawing.Color ToolStripGradientBegin => System.Drawing.Color.FromArgb(0x24, 0x24, 0x24);
-    public override System.Drawing.Color ToolStripGradientMiddle=> System.Drawing.Color.FromArgb(0x24, 0x24, 0x24);
-    public override System.Drawing.Color ToolStripGradientEnd  => System.Drawing.Color.FromArgb(0x24, 0x24, 0x24);
+    public override Color ToolStripGradientBegin => Color.FromArgb(0x24, 0x24, 0x24);
+    public override Color ToolStripGradientMiddle=> Color.FromArgb(0x24, 0x24, 0x24);
+    public override Color ToolStripGradientEnd  => Color.FromArgb(0x24, 0x24, 0x24);
 
     // ホバー
-    public override System.Drawing.Color ButtonSelectedHighlight => System.Drawing.Color.FromArgb(0x46, 0x46, 0x5A);
-    public override System.Drawing.Color ButtonSelectedBorder    => System.Drawing.Color.FromArgb(0x46, 0x46, 0x5A);
+    public override Color ButtonSelectedHighlight => Color.FromArgb(0x46, 0x46, 0x5A);
+    public override Color ButtonSelectedBorder    => Color.FromArgb(0x46, 0x46, 0x5A);
 
     // 押下中
-    public override System.Drawing.Color ButtonPressedHighlight => System.Drawing.Color.FromArgb(0x32, 0x50, 0x96);
-    public override System.Drawing.Color ButtonPressedBorder    => System.Drawing.Color.FromArgb(0x32, 0x50, 0x96);
+    public override Color ButtonPressedHighlight => Color.FromArgb(0x32, 0x50, 0x96);
+    public override Color ButtonPressedBorder    => Color.FromArgb(0x32, 0x50, 0x96);
 
     // セパレータ
-    public override System.Drawing.Color SeparatorDark  => System.Drawing.Color.FromArgb(0x3C, 0x3C, 0x3C);
-    public override System.Drawing.Color SeparatorLight => System.Drawing.Color.FromArgb(0x3C, 0x3C, 0x3C);
+    public override Color SeparatorDark  => Color.FromArgb(0x3C, 0x3C, 0x3C);
+    public override Color SeparatorLight => Color.FromArgb(0x3C, 0x3C, 0x3C);
 }
 
 internal static class Program
@@ -492,10 +485,10 @@ internal static class Program
     {
         // Must be set before any window is created.
 #if NET
-        System.Windows.Forms.Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
 #endif
-        System.Windows.Forms.Application.EnableVisualStyles();
-        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.Run(new MainForm());
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
     }
 }

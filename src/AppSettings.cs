@@ -193,7 +193,7 @@ public static class AppSettings
             if (Enum.TryParse<SortMode>((string?)x.Element("SortMode"), out var sm)) SortMode = sm;
             if (Enum.TryParse<StartupFolderMode>((string?)x.Element("StartupMode"), out var su)) StartupMode = su;
 
-            { var vs = x.Element("ViewerSpreadMode"); if (vs is not null && int.TryParse((string?)vs, out var v2)) ViewerSpreadMode = v2; }
+            { var vs = x.Element("ViewerSpreadMode"); if (vs is not null && int.TryParse((string?)vs, out var spread)) ViewerSpreadMode = spread; }
             ViewerRightToLeft = (bool?)x.Element("ViewerRightToLeft") ?? false;
 
             { var w = x.Element("WindowLocation"); if (w is not null) WindowLocation = new Point((int?)w.Element("X") ?? 100, (int?)w.Element("Y") ?? 100); }
@@ -358,24 +358,24 @@ public static class AppSettings
         catch { }
     }
 
-     /// <summary>
-     /// Accepts only six hex digits, with or without a leading '#' and surrounding spaces, e.g.
-     /// "#78AFFF" gives (120, 175, 255); three- or eight-digit forms and bad input return fallback.
-     /// </summary>
-     private static Color ParseColor(string? s, Color fallback)
-     {
+    /// <summary>
+    /// Accepts only six hex digits, with or without a leading '#' and surrounding spaces, e.g.
+    /// "#78AFFF" gives (120, 175, 255); three- or eight-digit forms and bad input return fallback.
+    /// </summary>
+    private static Color ParseColor(string? s, Color fallback)
+    {
         if (string.IsNullOrWhiteSpace(s)) return fallback;
         s = s.Trim().TrimStart('#');
         if (s.Length == 6 && int.TryParse(s, System.Globalization.NumberStyles.HexNumber,
                 System.Globalization.CultureInfo.InvariantCulture, out var v))
             return Color.FromArgb((v >> 16) & 255, (v >> 8) & 255, v & 255);
         return fallback;
-     }
+    }
 
-     /// <summary>
-     /// Alpha is not written, so a colour round-trips through ParseColor as fully opaque.
-     /// </summary>
-     public static string ToHex(Color c) => "#" + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2");
+    /// <summary>
+    /// Alpha is not written, so a colour round-trips through ParseColor as fully opaque.
+    /// </summary>
+    public static string ToHex(Color c) => "#" + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2");
 
     private static LayoutPreset LoadPreset(XElement? el)
     {
@@ -386,13 +386,13 @@ public static class AppSettings
             LeftPaneWidth      = (int?)el.Element("LeftPaneWidth") ?? 260,
             BookmarkSplitHeight = (int?)el.Element("BookmarkSplitHeight") ?? 200,
             ThumbnailSize      = (int?)el.Element("ThumbnailSize") ?? 160,
-            FontSize           = (float?)(double?)el.Element("FontSize") ?? 9f,
+            FontSize           = (float?)el.Element("FontSize") ?? 9f,
         };
     }
 
     /// <summary>
     /// FontSize is passed as a float, which XElement formats with the invariant culture, matching
-    /// the double read in LoadPreset.
+    /// the float read in LoadPreset.
     /// </summary>
     private static XElement SavePreset(string tag, LayoutPreset p) =>
         new XElement(tag,

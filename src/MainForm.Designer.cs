@@ -11,7 +11,7 @@ public partial class MainForm : Form
     ];
 
     // 無効ハンドル定義（-1）
-    private static readonly nint INVALID_HANDLE_VALUE = (nint)(-1L);
+    private static readonly nint INVALID_HANDLE_VALUE = -1;
 
     private void InitializeComponent()
     {
@@ -409,7 +409,7 @@ public partial class MainForm : Form
 
     private ToolStripButton MakeToolBtn(string text)
     {
-        var btn = new ToolStripButton
+        return new ToolStripButton
         {
             Text         = text,
             BackColor    = Color.FromArgb(56, 56, 56),
@@ -418,9 +418,7 @@ public partial class MainForm : Form
             DisplayStyle = ToolStripItemDisplayStyle.Text,
             AutoSize     = true,
             Margin       = new Padding(1, 2, 1, 2),
-            
         };
-        return btn;
     }
 
     /// <summary>

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
 using LorraVex.App;
 using LorraVex.Archive;
 using LorraVex.Index;

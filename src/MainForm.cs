@@ -113,16 +113,15 @@ public partial class MainForm : Form
                 var progMenu = new ToolStripMenuItem("プログラムから開く");
                 foreach(var p in AppSettings.ExternalPrograms)
                 {
-                    var exp = p;
                     var files = targets.Select(i => _items[i].Path).ToList();
-                    progMenu.DropDownItems.Add(exp.Name, null, (s,e) => {
+                    progMenu.DropDownItems.Add(p.Name, null, (s,e) => {
                         foreach(string f in files)
                         {
                             try
                             {
                                 Process.Start(new ProcessStartInfo {
-                                    FileName        = exp.Executable,
-                                    Arguments       = exp.Arguments.Replace("%F", $"\"{f}\""),
+                                    FileName        = p.Executable,
+                                    Arguments       = p.Arguments.Replace("%F", $"\"{f}\""),
                                     UseShellExecute = false,
                                     CreateNoWindow  = true
                                 });
@@ -183,15 +182,15 @@ public partial class MainForm : Form
                 var progMenu = new ToolStripMenuItem($"プログラムから開く ({targets.Count}件)");
                 foreach(var p in AppSettings.ExternalPrograms)
                 {
-                    var exp = p; var files = targets.Select(i => _items[i].Path).ToList();
-                    progMenu.DropDownItems.Add(exp.Name, null, (s,e) => {
+                    var files = targets.Select(i => _items[i].Path).ToList();
+                    progMenu.DropDownItems.Add(p.Name, null, (s,e) => {
                         foreach(string f in files)
                         {
                             try
                             {
                                 Process.Start(new ProcessStartInfo {
-                                    FileName        = exp.Executable,
-                                    Arguments       = exp.Arguments.Replace("%F", $"\"{f}\""),
+                                    FileName        = p.Executable,
+                                    Arguments       = p.Arguments.Replace("%F", $"\"{f}\""),
                                     UseShellExecute = false,
                                     CreateNoWindow  = true
                                 });
@@ -363,13 +362,11 @@ public partial class MainForm : Form
 
         // TextBoxをwrapperの同じ位置・幅に配置
         int lblY = lbl != null && lbl.Height > 0 ? lbl.Top : wrapper.Height - 22;
-        int lblX = lbl?.Left ?? 0;
-        int lblW = wrapper.Width;
         var txt = new TextBox
         {
-            Left    = lblX,
+            Left    = lbl?.Left ?? 0,
             Top     = lblY,
-            Width   = lblW,
+            Width   = wrapper.Width,
             Height  = 22,
             Text    = nameWithoutExt,
             BackColor = Color.FromArgb(50, 50, 70),
